@@ -1,0 +1,4 @@
+public interface IEnablabe
+{
+    bool Enabled { get; set; }
+}

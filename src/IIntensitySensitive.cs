@@ -1,0 +1,4 @@
+public interface IIntensitySensitive
+{
+    float Intensity { get; set; }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IItemTemplatesProvider
+{
+    GameObject GetItemTemplate(char c, float baseColor);
+}

@@ -1,0 +1,4 @@
+public interface IPausable
+{
+    bool Paused { get; set; }
+}

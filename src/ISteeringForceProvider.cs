@@ -1,0 +1,4 @@
+public interface ISteeringForceProvider
+{
+    float GetSteeringForce();
+}

@@ -1,0 +1,9 @@
+public enum ItemPassAction
+{
+	Nothing,
+	Dodge,
+	RegularDamage,
+	Miss,
+	RegularPickup,
+	ComboBreak,
+}

@@ -1,0 +1,6 @@
+public enum KeyFrameGizmoSize
+{
+    Planet,
+    Satellite,
+    Accurate,
+}

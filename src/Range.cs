@@ -1,0 +1,6 @@
+public struct Range
+{
+    public float Min;
+    public float Max;
+    public float Average;
+}

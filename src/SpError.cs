@@ -1,0 +1,7 @@
+public enum SpError 
+{
+    TrackExportError,
+    EmbeddedClipNotFound,
+    FileLoadError,
+    UnsupportedFormat,
+}

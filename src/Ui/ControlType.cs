@@ -1,0 +1,8 @@
+namespace Ui
+{
+    public enum ControlType
+    {
+        Tilt,
+        Touch
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ui
+{
+    public enum Difficulty
+    {
+        Beginner,
+        Normal,
+        Hardcore,
+        Insane,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ui
+{
+    public interface IStarsSettings
+    {
+        int GetStarsCount(float result);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ui
+{
+    public enum RecentSongType
+    {
+        File,
+        Add,
+        FreeSlot
+    }
+}

@@ -1,0 +1,4 @@
+namespace Ui
+{
+    public delegate void TransitionHandler(GameState from, GameState to);
+}

@@ -1,0 +1,11 @@
+namespace Ui
+{
+    public enum UnlockType
+    {
+        Character,
+        CharacterAndShip,
+        Ship,
+        Ability,
+        Gear,
+    }
+}
