@@ -265,17 +265,17 @@ public class AppUp : MonoBehaviour, IPurchasesEngine
     {
         Debug.Log ("AppUp.OnPurchase id: " + id + ", result: " +success);
 
-        if (id == SmallEnergyPackId)
+        if (success && id == SmallEnergyPackId)
         {
             _actuator.ApplySmallEnergyPack();
         }
 
-        if (id == MediumEnergyPackId)
+        if (success && id == MediumEnergyPackId)
         {
             _actuator.ApplyMediumEnergyPack();
         }
 
-        if (id == BigEnergyPackId)
+        if (success && id == BigEnergyPackId)
         {
             _actuator.ApplyBigEnergyPack();
         }

@@ -240,7 +240,7 @@ public class Core
 
         if (Application.platform == RuntimePlatform.WindowsPlayer)
         {
-            if (SettingsUi.ControlType == Ui.ControlType.Accelerometer &&
+            if (SettingsUi.ControlType == Ui.ControlType.Tilt &&
                 SettingsUi.HasTiltControl)
             {
                 string debugInfo = "Tilt control:\n";
@@ -336,7 +336,7 @@ public class Core
             }
         }
         else
-        if (SettingsUi.ControlType == Ui.ControlType.Accelerometer &&
+        if (SettingsUi.ControlType == Ui.ControlType.Tilt &&
             SettingsUi.HasTiltControl)
         {
             string debugString = string.Empty;
@@ -904,6 +904,8 @@ public class Core
 
     void Update()
     {
+        MusicSource.volume = SettingsUi.MusicVolume;
+        Track.EffectsSource.volume = SettingsUi.SoundVolume;
         GetSteeringForce();
         ViewModel.Update();
 
@@ -925,7 +927,7 @@ public class Core
                         TrackUi.Misses,
                         TrackUi.Crashes,
                         TrackUi.Dodges,
-                        TrackUi.Difficulty >= Ui.Difficulty.Advanced
+                        TrackUi.Difficulty >= Ui.Difficulty.Hardcore
                     );
                     TrackUi.Result = Track.GetResult();
                     TrackUi.PrevResult = Playlist.SetTrackResult(TrackUi.FullPath, TrackUi.Difficulty, TrackUi.Result);

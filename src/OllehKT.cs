@@ -91,13 +91,13 @@ public class OllehKT : MonoBehaviour, IPurchasesEngine
             // all other consumables actually. So we need to apply purchase after all changes are done.
             ActuatePurchasedItems();
 
-            _actuator.SetError(IapError.None, "OllehKT");
+            _actuator.SetError(IapError.None, "OllehKT", 0, 0);
 
             _actuator.OnProductsChanged();
         }
         else
         {
-            _actuator.SetError(IapError.PurchaseItemError, "OllehKT");
+            _actuator.SetError(IapError.PurchaseItemError, "OllehKT", 0, 0);
         }
 
         _actuator.OnPurchaseOperationFinished(success ? purchase : string.Empty);
@@ -186,11 +186,11 @@ public class OllehKT : MonoBehaviour, IPurchasesEngine
 
             ActuatePurchasedItems();
 
-            _actuator.SetError(IapError.None, "OllehKT");
+            _actuator.SetError(IapError.None, "OllehKT", 0, 0);
         }
         else
         {
-            _actuator.SetError(IapError.GetProductsError, "OllehKT");
+            _actuator.SetError(IapError.GetProductsError, "OllehKT", 0, 0);
         }
 
         _actuator.OnProductsChanged();
@@ -235,7 +235,7 @@ public class OllehKT : MonoBehaviour, IPurchasesEngine
     // Marketplace came on screen.
     public void OnMarketplaceEntered()
     {
-        _actuator.SetError(IapError.None, "OllehKT");
+        _actuator.SetError(IapError.None, "OllehKT", 0, 0);
 
         if (_productsInited)
             return;
@@ -251,7 +251,7 @@ public class OllehKT : MonoBehaviour, IPurchasesEngine
         if (Verbose)
             Debug.Log("OllehKT IAP: Starting to restore purchases");
 
-        _actuator.SetError(IapError.None, "OllehKT");
+        _actuator.SetError(IapError.None, "OllehKT", 0, 0);
 
         _actuator.OnPurchaseOperationStarted(string.Empty);
         OllehKTIAPManager.GetAvailableProducts();
@@ -270,7 +270,7 @@ public class OllehKT : MonoBehaviour, IPurchasesEngine
         if (Verbose)
             Debug.Log("OllehKT IAP: Starting to purchase " + id);
 
-        _actuator.SetError(IapError.None, "OllehKT");
+        _actuator.SetError(IapError.None, "OllehKT", 0, 0);
 
         _actuator.OnPurchaseOperationStarted(id);
         OllehKTIAPManager.Purchase(id);

@@ -762,6 +762,7 @@ public class SoundProcessor : MonoBehaviour {
                 if (!string.IsNullOrEmpty(cacheFileName) && File.Exists(cacheFileName) && !ForceProcessing && Input.touchCount < 3) {
                     Debug.Log("[_SP_] Loading from cache file " + cacheFileName);
                     if (LoadFromFile(cacheFileName)) {
+                        Ui.Bpm = Ui.TrackLength < 1 ? 0 : (int)(60 * Beats.Count / Ui.TrackLength);
                         Ui.DataIsReady = true;
                         StopProcessing();
                         return;
@@ -945,6 +946,9 @@ public class SoundProcessor : MonoBehaviour {
         } else if (IsITunes(clipUrl)) {
             Debug.Log("[_SP_] Starting export from URL " + clipUrl);
             iTunesExporter = new ITunesExporter(clipUrl, CalculateMd5Hash(clipUrl), iTunesExporterCacheQuota);
+        } else if (!clipUrl.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) {
+            Debug.Log("[_SP_] Starting decoding from URL " + clipUrl);
+            bassDecoder = new BassAudioDecoder(StripFile(clipUrl), Path.Combine(Application.persistentDataPath, CalculateMd5Hash(clipUrl) + "_bass.wav"), BassDecoderBufferSize, 16);
         } else {
             Debug.Log("[_SP_] Starting clip load from URL " + clipUrl);
             clipLoader = new WWW(clipUrl);

@@ -6,5 +6,6 @@ namespace Ui
         Normal,
         Hardcore,
         Insane,
+        Unknown = -1,
     }
 }

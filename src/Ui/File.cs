@@ -30,8 +30,8 @@ namespace Ui
 		{
 			FullPath = f;
 			var relativePath = f;
-			relativePath = SoundProcessor.StripEmbedded(relativePath);
-			relativePath = SoundProcessor.StripFile(relativePath);
+			relativePath = global::SoundProcessor.StripEmbedded(relativePath);
+			relativePath = global::SoundProcessor.StripFile(relativePath);
 
 			FileName = Path.GetFileName(relativePath);
 			Title = Path.GetFileNameWithoutExtension(FileName);
