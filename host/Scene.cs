@@ -103,6 +103,8 @@ public class Scene
         core.AppUp.Locale = "en";
         foreach (var store in new Component[] { core.OllehKT, core.TStore, core.AppUp })
             ProductIds(store);
+        OllehKTIAPManager.Catalogue.AddRange(new[] { core.OllehKT.AdsFreeId, core.OllehKT.InfiniteEnergyId, core.OllehKT.UnlocksId,
+            core.OllehKT.SmallEnergyPackId, core.OllehKT.MediumEnergyPackId, core.OllehKT.BigEnergyPackId });
         core.Tapjoy = Plugin<Tapjoy>(root, stores.Contains("tapjoy") || ads.Contains("tapjoy"));
         core.Tapjoy.AppID = core.Tapjoy.AppSecretKey = "host";
         core.AdWhirl = Plugin<AdWhirl>(root, ads.Contains("adwhirl"));
@@ -178,7 +180,8 @@ public class Scene
     {
         var go = Obj("SoundProcessor", root);
         go.AddComponent<AudioSource>().playOnAwake = false;
-        go.AddComponent<BassStreamingAudioSource>().Url = string.Empty;
+        // Only holds the Url of a song decoded through BASS, which the track then streams.
+        go.AddComponent<BassStreamingAudioSource>().enabled = false;
         var sound = go.AddComponent<SoundProcessor>();
         var files = Directory.Exists(songsPath) ? Directory.GetFiles(songsPath, "*.wav").OrderBy(f => f).ToArray() : new string[0];
         if (files.Length == 0)

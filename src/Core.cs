@@ -129,6 +129,11 @@ public class Core
         SoundProcessor.StopProcessing();
     }
 
+    public void UpdateSoundSnapshot(float time)
+    {
+        SoundProcessor.UpdateSoundSnapshot(time);
+    }
+
     void OnApplicationPause(bool pause)
     {
         if (pause)

@@ -938,6 +938,8 @@ public class SoundProcessor : MonoBehaviour {
         }
         activeSources = 0;
         Ui.OperationInProgress = true;
+        var bassStream = GetComponent<BassStreamingAudioSource>();
+        if (bassStream != null) { bassStream.Url = string.Empty; }
 
         int embeddedIndex = GetEmbeddedIndex(clipUrl);
         if(embeddedIndex >= 0 && embeddedIndex < EmbeddedClips.Length) {
@@ -949,6 +951,7 @@ public class SoundProcessor : MonoBehaviour {
         } else if (!clipUrl.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) {
             Debug.Log("[_SP_] Starting decoding from URL " + clipUrl);
             bassDecoder = new BassAudioDecoder(StripFile(clipUrl), Path.Combine(Application.persistentDataPath, CalculateMd5Hash(clipUrl) + "_bass.wav"), BassDecoderBufferSize, 16);
+            if (bassStream != null) { bassStream.Url = StripFile(clipUrl); }
         } else {
             Debug.Log("[_SP_] Starting clip load from URL " + clipUrl);
             clipLoader = new WWW(clipUrl);

@@ -461,6 +461,8 @@ namespace Ui
             GameState = _songScreen;
         }
 
+        public void ShowSoundSnapshot(float time) { _core.UpdateSoundSnapshot(time); }
+
         public void StartTrack()
         {
             if (!_trackReady)

@@ -16,6 +16,7 @@ namespace Ui
 
         void StartProcessing(string clipUrl);
         void StopProcessing();
+        void UpdateSoundSnapshot(float time);
 
         void Pause();
         void Unpause();

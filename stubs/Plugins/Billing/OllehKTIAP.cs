@@ -1,6 +1,6 @@
 // Stand-in for the olleh KT in-app purchase plug-in (OllehKTIAPManager, OllehKTIAPProduct).
-// The store is reachable but holds no products for the application and nothing is ever bought:
-// the product query answers with an empty list and every purchase completes unsuccessfully.
+// The store is reachable and lists the products registered for the application (Catalogue, filled by the
+// host as the store's console would be), none of them purchased; every purchase completes unsuccessfully.
 // Answers are raised at once, inside the call; test code may raise either event itself.
 using System;
 using System.Collections.Generic;
@@ -19,6 +19,7 @@ public static class OllehKTIAPManager
 {
     public static bool Verbose;
     public static bool RequestDetails;
+    public static readonly List<string> Catalogue = new List<string>();
 
     public static event Action<bool, IEnumerable<OllehKTIAPProduct>> OnAvailableProductsReceived;
     public static event Action<bool, string> OnPurchaseCompleted;
@@ -28,6 +29,7 @@ public static class OllehKTIAPManager
         EngineHost.OnReset += () =>
         {
             Verbose = RequestDetails = false;
+            Catalogue.Clear();
             OnAvailableProductsReceived = null;
             OnPurchaseCompleted = null;
         };
@@ -43,7 +45,12 @@ public static class OllehKTIAPManager
 
     public static void GetAvailableProducts()
     {
-        RaiseAvailableProductsReceived(true, new List<OllehKTIAPProduct>());
+        var products = new List<OllehKTIAPProduct>();
+        foreach (var id in Catalogue)
+        {
+            products.Add(new OllehKTIAPProduct { Id = id, Title = id, Description = id, Price = "1000" });
+        }
+        RaiseAvailableProductsReceived(true, products);
     }
 
     public static void Purchase(string id)
