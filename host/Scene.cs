@@ -107,6 +107,7 @@ public class Scene
             core.OllehKT.SmallEnergyPackId, core.OllehKT.MediumEnergyPackId, core.OllehKT.BigEnergyPackId });
         core.Tapjoy = Plugin<Tapjoy>(root, stores.Contains("tapjoy") || ads.Contains("tapjoy"));
         core.Tapjoy.AppID = core.Tapjoy.AppSecretKey = "host";
+        core.Tapjoy.AdsEnabled = ads.Contains("tapjoy");
         core.AdWhirl = Plugin<AdWhirl>(root, ads.Contains("adwhirl"));
         core.AdWhirl.PublisherId = "host";
         core.Mocean = Plugin<Mocean>(root, ads.Contains("mocean"));

@@ -87,6 +87,7 @@ public class BassStreamingAudioSource : MonoBehaviour
 
             _sourceChannelsCount = info.channels;
             _sourceSampleRate = info.sampleRate;
+            UpdatePitch();
             _samplesFeededToUnity = 0;
             _samplesRead = 0;
 

@@ -741,7 +741,7 @@ public class Core
         {
             Ads.Enabled = !AdsFreePurchased;
         }
-        EnergyStorage.SetInfiniteEnergy(InfiniteEnergyPurchased);
+        EnergyStorage.SetInfiniteEnergy(InfiniteEnergyPurchased || !MarketplaceEnabled);
     }
 
     private void OnConfirmPurchase(IProduct product)

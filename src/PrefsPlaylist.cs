@@ -108,9 +108,9 @@ public class PrefsPlaylist : IPlaylist
 
                 switch (difficulty)
                 {
-                    case Ui.Difficulty.Normal: previousValue = newTrack.BestNormalResult; newTrack.BestNormalResult = result; break;
-                    case Ui.Difficulty.Hardcore: previousValue = newTrack.BestHardcoreResult; newTrack.BestHardcoreResult = result; break;
-                    case Ui.Difficulty.Insane: previousValue = newTrack.BestInsaneResult; newTrack.BestInsaneResult = result; break;
+                    case Ui.Difficulty.Normal: previousValue = newTrack.BestNormalResult; newTrack.BestNormalResult = Mathf.Max(previousValue, result); break;
+                    case Ui.Difficulty.Hardcore: previousValue = newTrack.BestHardcoreResult; newTrack.BestHardcoreResult = Mathf.Max(previousValue, result); break;
+                    case Ui.Difficulty.Insane: previousValue = newTrack.BestInsaneResult; newTrack.BestInsaneResult = Mathf.Max(previousValue, result); break;
                 }
                 newTracks.Add(newTrack);
             }

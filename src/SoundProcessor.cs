@@ -677,6 +677,7 @@ public class SoundProcessor : MonoBehaviour {
                     Ui.ErrorMessage = SpError.TrackExportError.ToString();
                     Debug.LogWarning(Ui.ErrorMessage);
                     StopProcessing();
+                    iTunesExporter = null;
                     return;
                 }
                 clipUrl = iTunesExporter.exportedUrl;
@@ -782,6 +783,7 @@ public class SoundProcessor : MonoBehaviour {
                     power.CalculateValues();
                     density.CalculateValues();
                     isolation.CalculateValues();
+                    foreach (var band in Bands) { band.CalculateValues(); }
 
                     gain.Normalize();
                     power.Normalize();

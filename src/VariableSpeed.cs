@@ -192,8 +192,8 @@ public class VariableSpeed : SpectralCharacteristic
                 buf.Add(currentDist);
                 lastDist = currentDist;
 
-                currentDist += _sampleLength * valueEnum.Current;
                 valueEnum.MoveNext();
+                currentDist += _sampleLength * valueEnum.Current;
             }
 
             float targetDist = lastDist + (currentDist - lastDist) * (key - lastMyKey) / (currentMyKey - lastMyKey);
