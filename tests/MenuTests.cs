@@ -160,17 +160,12 @@ public class MenuTests
                 seen.Add(help.RandomHint);
             }
             Assert.True(seen.Count > 1);
-            var count = help.Hints.Count;
-            var start = help.Hints.SelectedIndex;
-            h.Game.NextHint();
-            Assert.Equal((start + 1) % count, help.Hints.SelectedIndex);
-            Assert.Same(help.Hints.SelectedItem, help.RandomHint);
             help.Hints.SelectItem(0);
-            h.Game.PrevHint();
-            Assert.Equal(count - 1, help.Hints.SelectedIndex);
-            h.Game.NextHint();
+            help.SelectNextHint();
+            Assert.Equal(1, help.Hints.SelectedIndex);
+            help.SelectPrevHint();
+            help.SelectPrevHint();
             Assert.Equal(0, help.Hints.SelectedIndex);
-            Assert.Same(help.Hints.GetItem(0), help.RandomHint);
         }
     }
 

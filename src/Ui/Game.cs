@@ -285,13 +285,7 @@ namespace Ui
             if (to == GameState.Help)
             {
                 Help.PickRandomHint();
-                for (int i = 0; i < Help.Hints.Count; i++)
-                {
-                    if (Help.Hints.GetItem(i) == Help.RandomHint)
-                    {
-                        Help.Hints.SelectItem(i);
-                    }
-                }
+                Help.Hints.SelectItem(Help.Hints.Items.ToList().IndexOf(Help.RandomHint));
             }
 
             EventParamsGetter getter;
@@ -418,7 +412,7 @@ namespace Ui
                 return;
             }
             var storage = _core.EnergyStorage;
-            if (_core.Playlist.Tracks.All(t => t.FullPath != fullPath) && (!storage.CanAddSong || !storage.AddSong()))
+            if (_core.Playlist.Tracks.All(t => t.FullPath != fullPath) && !storage.AddSong())
             {
                 NoEnergy("Not enough energy to add a song.");
                 return;
@@ -665,21 +659,6 @@ namespace Ui
         private void AddHint(string title, string text)
         {
             Help.Hints.Add(new Hint { Title = title, Text = text, Icon = "Hint" + title });
-        }
-
-        public void NextHint() { ShowHint(Help.Hints.SelectedIndex + 1); }
-
-        public void PrevHint() { ShowHint(Help.Hints.SelectedIndex - 1); }
-
-        private void ShowHint(int index)
-        {
-            var count = Help.Hints.Count;
-            if (count == 0)
-            {
-                return;
-            }
-            Help.Hints.SelectItem((index % count + count) % count);
-            Help.RandomHint = Help.Hints.SelectedItem;
         }
         #endregion
 

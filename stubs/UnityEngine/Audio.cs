@@ -25,17 +25,8 @@ namespace UnityEngine
         public float length => frequency == 0 ? 0 : (float)samples / frequency;
         public bool isReadyToPlay => true;
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool _3D, bool stream) =>
-            Create(name, lengthSamples, channels, frequency, stream);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, Data = new float[lengthSamples * channels] };
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (Data.Length == 0) return false;
-            for (int i = 0; i < data.Length; i++) Data[(offsetSamples * channels + i) % Data.Length] = data[i];
-            return true;
-        }
 
         // The sample of a channel at a time in seconds (linear interpolation), 0 outside the clip.
         internal float Sample(double t, int channel)
@@ -147,7 +138,7 @@ namespace UnityEngine
             }
         }
 
-        // The magnitude spectrum of the last 2 * samples.Length output frames of a channel under the window.
+        // The magnitude spectrum of the last 2 * samples.Length output frames of a channel under the window (rectangular or Blackman-Harris).
         public void GetSpectrumData(float[] samples, int channel, FFTWindow window)
         {
             int n = samples.Length * 2;
@@ -157,27 +148,14 @@ namespace UnityEngine
             for (int i = 0; i < n; i++)
             {
                 int frame = ((_historyPos / Channels - n + i) % HistoryFrames + HistoryFrames) % HistoryFrames;
-                var w = Window(window, i, n);
+                double x = 2 * Math.PI * i / (n - 1);
+                var w = window == FFTWindow.BlackmanHarris ? 0.35875 - 0.48829 * Math.Cos(x) + 0.14128 * Math.Cos(2 * x) - 0.01168 * Math.Cos(3 * x) : 1;
                 windowSum += w;
                 re[i] = _history[frame * Channels + Math.Min(channel, Channels - 1)] * w;
             }
             Fft(re, im);
             for (int k = 0; k < samples.Length; k++)
                 samples[k] = (float)(Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * 2 / windowSum);
-        }
-
-        static double Window(FFTWindow window, int i, int n)
-        {
-            double x = 2 * Math.PI * i / (n - 1);
-            switch (window)
-            {
-                case FFTWindow.Triangle: return 1 - Math.Abs((i - (n - 1) / 2.0) / ((n - 1) / 2.0));
-                case FFTWindow.Hamming: return 0.54 - 0.46 * Math.Cos(x);
-                case FFTWindow.Hanning: return 0.5 - 0.5 * Math.Cos(x);
-                case FFTWindow.Blackman: return 0.42 - 0.5 * Math.Cos(x) + 0.08 * Math.Cos(2 * x);
-                case FFTWindow.BlackmanHarris: return 0.35875 - 0.48829 * Math.Cos(x) + 0.14128 * Math.Cos(2 * x) - 0.01168 * Math.Cos(3 * x);
-                default: return 1;
-            }
         }
 
         // In-place radix-2 FFT; n is a power of two.
@@ -242,7 +220,7 @@ namespace UnityEngine
 
     static class Wav
     {
-        // PCM 8/16/24/32-bit and 32/64-bit float RIFF WAVE; null for anything else.
+        // PCM 8/16/24/32-bit and 32/64-bit float RIFF WAVE; null for anything else. Also used by the BASS stand-in.
         internal static AudioClip Decode(byte[] b)
         {
             if (b == null || b.Length < 12 || Tag(b, 0) != "RIFF" || Tag(b, 8) != "WAVE") return null;
@@ -250,8 +228,7 @@ namespace UnityEngine
             for (int p = 12; p + 8 <= b.Length;)
             {
                 var id = Tag(b, p);
-                int size = BitConverter.ToInt32(b, p + 4), body = p + 8;
-                if (size < 0) return null;
+                int body = p + 8, size = (int)Math.Min(BitConverter.ToUInt32(b, p + 4), (uint)(b.Length - body));
                 if (id == "fmt " && size >= 16)
                 {
                     format = BitConverter.ToUInt16(b, body);
@@ -265,7 +242,6 @@ namespace UnityEngine
                     int bytesPer = bits / 8;
                     bool pcm = format == 1 && bytesPer >= 1 && bytesPer <= 4, flt = format == 3 && (bits == 32 || bits == 64);
                     if (channels == 0 || rate == 0 || !(pcm || flt)) return null;
-                    size = Math.Min(size, b.Length - body);
                     int frames = size / (bytesPer * channels);
                     var clip = AudioClip.Create("", frames, channels, rate, false);
                     for (int i = 0; i < frames * channels; i++)

@@ -164,7 +164,6 @@ namespace UnityEngine
 
     public static class Handheld
     {
-        public static int VibrationCount { get; private set; }
-        public static void Vibrate() => VibrationCount++;
+        public static void Vibrate() { }
     }
 }

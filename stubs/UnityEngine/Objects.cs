@@ -93,14 +93,12 @@ namespace UnityEngine
                         if (before[i]) Lifecycle.Deactivate(c); else Lifecycle.Activate(c);
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        public void SendMessage(string methodName, object value)
         {
             var receivers = GetComponents<MonoBehaviour>().Where(b => b.Has(methodName, 1) || b.Has(methodName)).ToArray();
             foreach (var b in receivers)
                 if (b.Has(methodName, 1)) b.Send(methodName, new[] { value }); else b.Send(methodName);
-            if (receivers.Length == 0 && options == SendMessageOptions.RequireReceiver)
+            if (receivers.Length == 0)
                 Debug.LogError("SendMessage " + methodName + " has no receiver on " + name);
         }
 
@@ -114,8 +112,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (activeInHierarchy) Lifecycle.Activate(c);
@@ -152,8 +149,6 @@ namespace UnityEngine
                 .SelectMany(g => g.GetComponents<T>()).ToArray();
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public class Component : Object
     {
         [NonSerialized] internal GameObject _go;
@@ -170,8 +165,6 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type) => _go.GetComponentInChildren(type);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            _go.SendMessage(methodName, value, options);
         public AudioSource audio => GetComponent<AudioSource>();
         public Renderer renderer => GetComponent<Renderer>();
         public Animation animation => GetComponent<Animation>();

@@ -108,11 +108,7 @@ namespace UnityEngine
         public Color GetColor(string property) => _colors.TryGetValue(property, out var c) ? c : Color.white;
     }
 
-    public class Texture2D : Object
-    {
-        public int width, height;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
+    public class Texture2D : Object { }
 
     public class TextAsset : Object
     {
@@ -164,7 +160,6 @@ namespace UnityEngine
     public class Animation : Behaviour, IEnumerable
     {
         public AnimationClip clip;
-        public AnimationClip[] clips = new AnimationClip[0];
         public bool playAutomatically = true;
         public WrapMode wrapMode;
         [NonSerialized] List<AnimationState> _states;
@@ -175,8 +170,7 @@ namespace UnityEngine
             {
                 if (_states != null) return _states;
                 _states = new List<AnimationState>();
-                foreach (var c in clips.Concat(new[] { clip }).Where(c => c != null).Distinct())
-                    _states.Add(new AnimationState { name = c.name, clip = c, wrapMode = wrapMode });
+                if (clip != null) _states.Add(new AnimationState { name = clip.name, clip = clip, wrapMode = wrapMode });
                 return _states;
             }
         }

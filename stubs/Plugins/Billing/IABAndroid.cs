@@ -1,6 +1,6 @@
 // Stand-in for the Google Play in-app billing plug-in (IABAndroid, IABAndroidManager).
 // Billing is supported, nothing is ever bought: every purchase comes back cancelled and a restore finds nothing.
-// Answers are raised at once, inside the call. Test code may raise any event itself (Raise… methods).
+// Answers are raised at once, inside the call. Test code may raise a purchase or a refund itself (Raise… methods).
 using System;
 using System.Collections;
 using System.Runtime.CompilerServices;
@@ -63,12 +63,8 @@ public static class IABAndroidManager
     }
 
     internal static void RaiseBillingSupported(bool supported) => billingSupportedEvent?.Invoke(supported);
-    internal static void RaisePurchaseSignatureVerified(Hashtable payload) => purchaseSignatureVerifiedEvent?.Invoke(payload);
     internal static void RaisePurchaseSucceeded(string productId, string payload) => purchaseSucceededEvent?.Invoke(productId, payload);
     internal static void RaisePurchaseRefunded(string productId, string payload) => purchaseRefundedEvent?.Invoke(productId, payload);
-    internal static void RaiseConfirmationFailed(string productId, string payload) => confirmationFailedEvent?.Invoke(productId, payload);
     internal static void RaisePurchaseCancelled(string productId, string payload) => purchaseCancelledEvent?.Invoke(productId, payload);
-    internal static void RaisePurchaseFailed(string productId, string payload) => purchaseFailedEvent?.Invoke(productId, payload);
     internal static void RaiseTransactionsRestored() => transactionsRestoredEvent?.Invoke();
-    internal static void RaiseTransactionRestoreFailed(string error) => transactionRestoreFailedEvent?.Invoke(error);
 }

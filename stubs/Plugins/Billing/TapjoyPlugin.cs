@@ -2,7 +2,7 @@
 // offer wall and display ads. The account has 0 tap points and owns no virtual good; the offer wall
 // and the virtual-goods view are recorded as shown and nothing is bought there. The display ad keeps
 // whether it is loaded and shown and where. Callbacks go at once, by SendMessage, to the object named in
-// SetCallbackHandler. Test code may change the balance and goods (RaiseTapPointsLoaded) or send any callback.
+// SetCallbackHandler. Test code may change the balance and goods (RaiseTapPointsLoaded).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -127,8 +127,6 @@ public static class TapjoyPlugin
             handler.SendMessage(callback, message);
         }
     }
-
-    internal static void Raise(string callback, string message) => Send(callback, message);
 
     internal static void RaiseTapPointsLoaded(int tapPoints, params TapjoyVirtualGood[] goods)
     {

@@ -1,6 +1,7 @@
 // Stand-in for the Game Center sign-in plug-in (GameCenterManager, GameCenterBinding, GameCenterAchievement,
 // GameCenterAchievementMetadata). The player is never signed in: authentication fails, and achievement
-// fetches and reports fail. Answers are raised at once, inside the call; test code may raise any event itself.
+// fetches and reports fail. Answers are raised at once, inside the call; test code may raise sign-in, log-out
+// and achievements-loaded itself.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -52,23 +53,13 @@ public static class GameCenterManager
     internal static void RaisePlayerFailedToAuthenticate(string error) => playerFailedToAuthenticate?.Invoke(error);
     internal static void RaisePlayerLoggedOut() => playerLoggedOut?.Invoke();
     internal static void RaiseReportAchievementFailed(string error) => reportAchievementFailed?.Invoke(error);
-    internal static void RaiseReportAchievementFinished(string id) => reportAchievementFinished?.Invoke(id);
     internal static void RaiseLoadAchievementsFailed(string error) => loadAchievementsFailed?.Invoke(error);
     internal static void RaiseAchievementsLoaded(List<GameCenterAchievement> list) => achievementsLoaded?.Invoke(list);
-    internal static void RaiseResetAchievementsFailed(string error) => resetAchievementsFailed?.Invoke(error);
-    internal static void RaiseResetAchievementsFinished() => resetAchievementsFinished?.Invoke();
-    internal static void RaiseRetrieveAchievementMetadataFailed(string error) => retrieveAchievementMetadataFailed?.Invoke(error);
-    internal static void RaiseAchievementMetadataLoaded(List<GameCenterAchievementMetadata> list) => achievementMetadataLoaded?.Invoke(list);
 }
 
 public static class GameCenterBinding
 {
     private const string NotSignedIn = "The player is not signed in";
-
-    public static bool isPlayerAuthenticated()
-    {
-        return false;
-    }
 
     public static void authenticateLocalPlayer()
     {
