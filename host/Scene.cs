@@ -173,6 +173,8 @@ public class Scene
         Model("Locked", go.transform, false);
         var ship = go.AddComponent<Ship>();
         ship._engineTrails = new[] { Particles("TrailLeft", go.transform, true, -1f), Particles("TrailRight", go.transform, true, 1f) };
+        foreach (var trail in ship._engineTrails)
+            trail.startColor = Color.gray;
         ship._explosion = Particles("Explosion", go.transform, false);
         return ship;
     }
@@ -246,7 +248,7 @@ public class Scene
         track.Hardcore = Difficulty(40f, 80f, 0.3f, 0.4f, 300, 30);
         track.Insane = Difficulty(50f, 100f, 0.2f, 0.6f, 500, 50);
         track.TimeWarpSampleLength = 0.1f;
-        track.CameraOffset = new Vector3(0f, 3f, 10f);
+        track.CameraOffset = new Vector3(0f, 3f, -10f);
         track.CameraPitch = 5f;
         track.HitMarks = Marks("HitMarks", go.transform);
         track.MissMarks = Marks("MissMarks", go.transform);

@@ -198,7 +198,7 @@ public class BassStreamingAudioSource : MonoBehaviour
             PlayUrl(Url);
         }
 
-        if (!audio.isPlaying && _playing)
+        if (!audio.isPlaying && _playing && audio.time == 0)
         {
             Cleanup();
         }

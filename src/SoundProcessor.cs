@@ -677,7 +677,6 @@ public class SoundProcessor : MonoBehaviour {
                     Ui.ErrorMessage = SpError.TrackExportError.ToString();
                     Debug.LogWarning(Ui.ErrorMessage);
                     StopProcessing();
-                    iTunesExporter = null;
                     return;
                 }
                 clipUrl = iTunesExporter.exportedUrl;
@@ -967,6 +966,10 @@ public class SoundProcessor : MonoBehaviour {
         postProcessing = false;
         readTime = 0;
         clipLoader = null;
+        if (bassDecoder != null) { bassDecoder.Dispose(); }
+        bassDecoder = null;
+        iTunesExporter = null;
+        embeddedClipLoader = null;
         foreach (var source in sources) {
             source.clip = null;
         }

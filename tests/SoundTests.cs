@@ -183,6 +183,15 @@ public class SoundTests
                 Assert.Equal(message, h.Game.Message);
                 Assert.False(h.Game.SoundProcessor.OperationInProgress);
             }
+            // A decode cancelled one frame before its end leaves nothing behind for the next song.
+            var mp3 = Path.Combine(h.Dir, "long.mp3");
+            WriteMp3(mp3, 12);
+            h.Game.SelectExternalSong(SoundProcessor.MakeFile(mp3), "Long", "Tester");
+            h.Game.GenerateTrack();
+            h.Wait(3f / 60f);
+            h.Game.CancelGeneration();
+            Generate(h, "embedded://0");
+            Assert.Equal(cases[4].Item2, h.Game.Message);
             h.Core.SoundProcessor.EmbeddedClips[0] = null;
             Generate(h, "embedded://0");
             Assert.Equal("EmbeddedClipNotFound", h.Game.Message);
@@ -243,7 +252,12 @@ public class SoundTests
             music.GetSpectrumData(spectrum, 0, FFTWindow.Rectangular);
             Assert.True(music.isPlaying && spectrum.Sum() > 0.05f);
             Assert.Equal(0.5f, bass.time, 1);
-            h.Wait(0.6f); // 2 s of music at twice the speed
+            music.Pause(); // a paused stream goes on where it was
+            h.Wait(0.5f);
+            music.Play();
+            h.Wait(0.1f);
+            Assert.Equal(0.6f, bass.time, 1);
+            h.Wait(0.5f); // 2 s of music at twice the speed
             Assert.False(music.isPlaying);
 
             music.pitch = 1;

@@ -10,12 +10,14 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<(Object obj, float time)> Pending = new List<(Object, float)>();
         internal static bool InFrame;
+        // The application is in the background: no frame runs until it comes back.
+        internal static bool Paused;
 
         public static event Action OnReset;
 
         public static void Reset(string persistentDataPath)
         {
-            InFrame = false;
+            InFrame = Paused = false;
             Pending.Clear();
             foreach (var go in GameObject.Live.Where(g => g.transform.parent == null).ToArray())
             {
@@ -41,6 +43,7 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime)
         {
+            if (Paused) return;
             InFrame = true;
             try
             {
@@ -83,6 +86,7 @@ namespace UnityEngine
 
         public static void ApplicationPause(bool paused)
         {
+            Paused = paused;
             foreach (var b in Behaviours.ToArray())
                 if (!b._destroyed && b.gameObject.activeInHierarchy) b.Send("OnApplicationPause", paused);
         }
