@@ -215,10 +215,13 @@ public class Scene
         var lanes = go.AddComponent<LanesRenderer>();
         lanes.Camera = camera;
         lanes.MaxSprites = maxSprites;
-        lanes.BeginnerParams = new LanesRendererParams { TimeStep = 0.15f };
-        lanes.NormalParams = new LanesRendererParams { TimeStep = 0.1f };
-        lanes.HardcoreParams = new LanesRendererParams { TimeStep = 0.08f };
-        lanes.InsaneParams = new LanesRendererParams { TimeStep = 0.06f };
+        // Every difficulty keeps the renderer's own jump offset and heights.
+        Func<float, LanesRendererParams> step = timeStep => new LanesRendererParams
+            { TimeStep = timeStep, LanesJumpOffset = 0.5f, LanesJumpHeight = 0.5f, ShipJumpHeight = 0.5f };
+        lanes.BeginnerParams = step(0.15f);
+        lanes.NormalParams = step(0.1f);
+        lanes.HardcoreParams = step(0.08f);
+        lanes.InsaneParams = step(0.06f);
         return lanes;
     }
 

@@ -101,7 +101,7 @@ public class BassAudioDecoder : IDisposable
 			if (_bitsPerSample == 8)
 			{
 				var calc = (int)(_buffer[bufferIdx] * sbyte.MaxValue);
-				var val = (byte)Mathf.Clamp(calc, -sbyte.MaxValue, sbyte.MaxValue);
+				var val = (byte)(Mathf.Clamp(calc, -sbyte.MaxValue, sbyte.MaxValue) + 128);
 				_writer.Write(val);
 			}
 			else if (_bitsPerSample == 16)
@@ -265,5 +265,5 @@ public class BassAudioDecoder : IDisposable
 	/// <summary>
 	/// Amount of the file decoded until now. Ranges from 0.0 to 1.0.
 	/// </summary>
-	public float Progress { get { return (float)_samplesRead / (float)_totalSamples; } }
+	public float Progress { get { return IsFinished ? 1.0f : (float)_samplesRead / (float)_totalSamples; } }
 }

@@ -27,7 +27,10 @@ public class BassStreamingAudioSource : MonoBehaviour
 
     private void Cleanup()
     {
-        _samples.Clear();
+        lock (_samples)
+        {
+            _samples.Clear();
+        }
         _samplesFeededToUnity = 0;
         _totalSamples = 0;
         length = 0;
@@ -107,31 +110,34 @@ public class BassStreamingAudioSource : MonoBehaviour
             return;
         }
 
-        if (data.Length >= _samples.Count)
+        lock (_samples)
         {
-            return;
-        }
-
-        if (_samples.Count < _baseBufferSize * 2)
-        {
-            return;
-        }
-
-        for (var i = 0; i < data.Length; i += channels)
-        {
-            for (var ch = 0; ch < _sourceChannelsCount || ch < channels; ++ch)
+            if (data.Length >= _samples.Count)
             {
-                if (ch >= _sourceChannelsCount)
+                return;
+            }
+
+            if (_samples.Count < _baseBufferSize * 2)
+            {
+                return;
+            }
+
+            for (var i = 0; i < data.Length; i += channels)
+            {
+                for (var ch = 0; ch < _sourceChannelsCount || ch < channels; ++ch)
                 {
-                    data[i + ch] = data[i + ch - 1];
-                }
-                else if (ch >= channels)
-                {
-                    _samples.Dequeue();
-                }
-                else
-                {
-                    data[i + ch] = _samples.Dequeue();
+                    if (ch >= _sourceChannelsCount)
+                    {
+                        data[i + ch] = data[i + ch - 1];
+                    }
+                    else if (ch >= channels)
+                    {
+                        _samples.Dequeue();
+                    }
+                    else
+                    {
+                        data[i + ch] = _samples.Dequeue();
+                    }
                 }
             }
         }
@@ -178,7 +184,7 @@ public class BassStreamingAudioSource : MonoBehaviour
     private void Update()
     {
         QueueSize = _samples.Count;
-        Time = _totalSamples == 0 ? 0 : _samplesRead / _totalSamples;
+        Time = _totalSamples == 0 ? 0 : (float)_samplesRead / _totalSamples;
 
         if (Url != _url)
         {
@@ -248,7 +254,10 @@ public class BassStreamingAudioSource : MonoBehaviour
                     {
                         return;
                     }
-                    _samples.Enqueue(value);
+                    lock (_samples)
+                    {
+                        _samples.Enqueue(value);
+                    }
                     k+= 4;
                 }
             }

@@ -101,7 +101,7 @@ public class CharacteristicDrawer : UIWidget
             case CharacteristicType.Gain: return Processor.Gain;
             case CharacteristicType.Power: return Processor.Power;
             case CharacteristicType.Density: return Processor.Density;
-            case CharacteristicType.Coherence: return Processor.Gain;
+            case CharacteristicType.Coherence: return Processor.Coherence;
             case CharacteristicType.Isolation: return Processor.Isolation;
             case CharacteristicType.Band0: return Processor.Bands[0];
             case CharacteristicType.Band1: return Processor.Bands[1];

@@ -98,7 +98,7 @@ public class ComboBreaker : TrackItem
 				// Scale.
                 scale = Mathf.Lerp(1f, ScalePeakValue, localTime / ScaleFadeInTime);
 			} else if (localTime < ScaleFadeInTime + ScaleFadeOutTime) {
-				a = (localTime - ScaleFadeInTime) / ScaleFadeOutTime;
+				a = 1 - (localTime - ScaleFadeInTime) / ScaleFadeOutTime;
 
 				// Scale.
                 scale = Mathf.Lerp(ScalePeakValue, 0, (localTime - ScaleFadeInTime) / ScaleFadeOutTime);

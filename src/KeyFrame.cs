@@ -205,8 +205,7 @@ public class KeyFrame
     {
         // Each frame gets its _a1 as the start of segment i and its _b1 as the end of segment i−1,
         // so the first frame's _b1 and the last frame's _a1 are never written. Where a neighbour
-        // is missing, the segment's own frame stands in for it. Segments with i at most 1 use
-        // their start frame as the previous one.
+        // is missing, the segment's own frame stands in for it.
         int N = frames.Length - 1;
 
         for (int i = 0; i < N; ++i)
@@ -214,7 +213,7 @@ public class KeyFrame
             var f = frames[i];
             var t = frames[i + 1];
 
-            var p = (i > 1) ? frames[i - 1] : f;
+            var p = (i > 0) ? frames[i - 1] : f;
             var n = (i < N - 1) ? frames[i + 2] : t;
 
             Warmup(p, f, t, n);
@@ -231,7 +230,7 @@ public class KeyFrame
             var f = frames[i];
             var t = frames[i + 1];
 
-            var p = (i > 1) ? frames[i - 1] : f;
+            var p = (i > 0) ? frames[i - 1] : f;
             var n = (i < N - 1) ? frames[i + 2] : t;
 
             Warmup(p, f, t, n);

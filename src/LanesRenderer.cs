@@ -20,6 +20,9 @@ public class LanesRenderer : MonoBehaviour
 	private void Reset(LanesRendererParams p)
 	{
 		TimeStep = p.TimeStep;
+		LanesJumpOffset = p.LanesJumpOffset;
+		LanesJumpHeight = p.LanesJumpHeight;
+		ShipJumpHeight = p.ShipJumpHeight;
 	}
 
 	public float NearTimePlane = -0.05f;

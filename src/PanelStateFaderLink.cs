@@ -12,6 +12,8 @@ public class PanelStateFaderLink : MonoBehaviour
 	public UIDraggableCamera DraggableCamera;
 	public UIDragObject DragObject;
 
+	private System.Action<bool> _onFadeFinish;
+
 	#region Unity callbacks
 	
 	private void Awake()
@@ -39,7 +41,7 @@ public class PanelStateFaderLink : MonoBehaviour
 
 	private void SetFaderCallback()
 	{
-		Fader.OnFadeFinish += delegate(bool visible) 
+		Fader.OnFadeFinish += _onFadeFinish = delegate(bool visible) 
 		{
 			if (Panel != null)
 			{
@@ -79,14 +81,32 @@ public class PanelStateFaderLink : MonoBehaviour
 				{ 
 					SetFaderCallback();	
 
-					// The fader may have finished before the link was made, so the panel is set to
-					// the fader's current visibility at once.
+					// The fader may have finished before the link was made, so the panel, camera and
+					// drag object are set to the fader's current visibility at once.
 					if (Panel != null)
 					{
 						Panel.enabled = Fader.Visible;
 					}
+
+					if (DraggableCamera != null)
+					{
+						DraggableCamera.enabled = Fader.Visible;
+					}
+
+					if (DragObject != null)
+					{
+						DragObject.enabled = Fader.Visible;
+					}
 				}
 			}
+		}
+	}
+
+	private void OnDestroy()
+	{
+		if (Fader != null)
+		{
+			Fader.OnFadeFinish -= _onFadeFinish;
 		}
 	}
 

@@ -88,7 +88,7 @@ public class SimpleToken : TrackItem
 			}
 			else if (dt < ScaleFadeInTime + ScaleFadeOutTime)
 			{
-				alpha = (dt - ScaleFadeInTime) / ScaleFadeOutTime;
+				alpha = 1 - (dt - ScaleFadeInTime) / ScaleFadeOutTime;
 				s = Mathf.Lerp(ScalePeakValue, 0, (dt - ScaleFadeInTime) / ScaleFadeOutTime);
 			}
 			DetachablePart.localScale = Vector3.one * s;

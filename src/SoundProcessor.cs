@@ -25,6 +25,7 @@ public class SoundProcessor : MonoBehaviour {
     private SpectralCharacteristic beat;
     private SpectralCharacteristic power;
     private SpectralCharacteristic density;
+    private SpectralCharacteristic coherence;
     private SpectralCharacteristic isolation;
     private List<float> beats;
     private List<float> beatPowers;
@@ -135,6 +136,11 @@ public class SoundProcessor : MonoBehaviour {
         private set { density = value; }
     }
 
+    public SpectralCharacteristic Coherence {
+        get { return coherence; }
+        private set { coherence = value; }
+    }
+
     public SpectralCharacteristic Isolation {
         get { return isolation; }
         private set { isolation = value; }
@@ -198,7 +204,7 @@ public class SoundProcessor : MonoBehaviour {
 
     public string CalculateFileMd5Hash(string fileName) {
         try {
-            using (var stream = new FileStream(fileName, FileMode.Open)) {
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
                 MD5 md5 = MD5.Create();
 
                 byte[] hash = md5.ComputeHash(stream);
@@ -325,7 +331,7 @@ public class SoundProcessor : MonoBehaviour {
 
     private bool LoadFromFile(string fileName) {
         try {
-            using (var stream = new FileStream(fileName, FileMode.Open)) {
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
                 using (var reader = new BinaryReader(stream)) {
                     var version = reader.ReadInt32();
                     if (version > FileVersion) {
@@ -389,6 +395,7 @@ public class SoundProcessor : MonoBehaviour {
         Beat = new SpectralCharacteristic(Step);
         Power = new SpectralCharacteristic(Step);
         Density = new SpectralCharacteristic(Step);
+        Coherence = new SpectralCharacteristic(Step);
         Isolation = new SpectralCharacteristic(Step);
         sources = GetComponents<AudioSource>().Where(s => s.enabled).ToArray();
         foreach (var s in sources) {
@@ -504,7 +511,7 @@ public class SoundProcessor : MonoBehaviour {
             power += bands[i];
             var interpolation = (bands[i - 1] + bands[i + 1]) / 2;
             cumulativeError += Mathf.Abs(interpolation - bands[i]);
-            if (bands[i - 1] > DenseBandThreshold) {
+            if (bands[i] > DenseBandThreshold) {
                 density += 1;
             }
         }
@@ -706,7 +713,7 @@ public class SoundProcessor : MonoBehaviour {
                         if (fileName == bassDecoder.DestinationUrl) { continue; }
                         loadedFiles.Add(fileName);
                     }
-                    loadedFiles.Sort((a, b) => DateTime.Compare(File.GetCreationTime(a), File.GetCreationTime(b)));
+                    loadedFiles.Sort((a, b) => DateTime.Compare(File.GetCreationTime(b), File.GetCreationTime(a)));
                     int totalSavedFiles = 0;
                     foreach (var fileName in loadedFiles) {
                         totalSavedFiles++;
@@ -740,7 +747,7 @@ public class SoundProcessor : MonoBehaviour {
                     return;
                 }
                 Clip = clipLoader.GetAudioClip(true, StreamSounds);
-                if (Clip.samples == 0 && StreamSounds) {
+                if ((Clip == null || Clip.samples == 0) && StreamSounds) {
                     // try to load not as streamed
                     Clip = clipLoader.GetAudioClip(true, false);
                 }
@@ -781,6 +788,7 @@ public class SoundProcessor : MonoBehaviour {
                     gain.CalculateValues();
                     power.CalculateValues();
                     density.CalculateValues();
+                    coherence.CalculateValues();
                     isolation.CalculateValues();
                     foreach (var band in Bands) { band.CalculateValues(); }
 
@@ -790,6 +798,7 @@ public class SoundProcessor : MonoBehaviour {
                     gain.CalculateMacroValues(MacroFrameSize);
                     power.CalculateMacroValues(MacroFrameSize);
                     density.CalculateMacroValues(MacroFrameSize);
+                    coherence.CalculateMacroValues(MacroFrameSize);
                     isolation.CalculateMacroValues(MacroFrameSize);
 
                     elevation = new SpectralCharacteristic(Step);
@@ -828,6 +837,7 @@ public class SoundProcessor : MonoBehaviour {
                     CalculateSpectralCharacteristics(sampleBands, out power, out density, out coherence, out isolation);
                     Power.Add(sourceTime, power);
                     Density.Add(sourceTime, density);
+                    Coherence.Add(sourceTime, coherence);
                     Isolation.Add(sourceTime, isolation);
                     for (int bandIndex = 0; bandIndex < BandsCount; bandIndex++) {
                         Bands[bandIndex].Add(Ui.CurrentPosition, sampleBands[bandIndex]);
@@ -925,6 +935,7 @@ public class SoundProcessor : MonoBehaviour {
         Gain.Clear();
         Power.Clear();
         Density.Clear();
+        Coherence.Clear();
         Isolation.Clear();
         currentSample = 0;
         readSamples = 0;

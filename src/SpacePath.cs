@@ -124,8 +124,8 @@ public class SpacePath : MonoBehaviour
                 if ( entrance == null ) entrance = anchor;
                 exit = anchor;
             }
-            if ( exit == null || entrance == null ) return Mathf.PI;
-            return Vector3.Angle(entrance.transform.position, exit.transform.position);
+            if ( exit == null || entrance == null ) return 180f;
+            return Vector3.Angle(entrance.transform.forward, exit.transform.forward);
         }
     }
 }

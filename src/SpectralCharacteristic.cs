@@ -90,7 +90,7 @@ public class SpectralCharacteristic
     public void Write(BinaryWriter writer, int fps, bool full, bool signed)
     {
         float length = _values.Count * _sampleLength;
-        int frames = fps * (int)length;
+        int frames = Mathf.CeilToInt(fps * length);
         float fpsedSampleLength = length / frames;
 
         writer.Write(_sampleLength);
@@ -178,6 +178,7 @@ public class SpectralCharacteristic
             {
                 _values.Add(reader.ReadSingle());
             }
+            CalculateMacroValues(macroFrameSize);
         }
     }
 
@@ -469,7 +470,7 @@ public class SpectralCharacteristic
         int frame = GetFrameIndex(time);
         float frameStart = frame * _sampleLength;
         float factor = (time - frameStart) / _sampleLength;
-        return _values[frame] + (_values[frame + 1] - _values[frame]) * factor;
+        return GetValue(frame, 0) + (GetValue(frame + 1, 0) - GetValue(frame, 0)) * factor;
     }
 
     public float GetMacroValue(float time)

@@ -305,6 +305,9 @@ public class Track : MonoBehaviour
             prev = keyFrame;
         }
 
+        if (prev == null)
+            keyFrames.Add(new KeyFrame(asteroids, 0f));
+
         keyFrames.Add(new KeyFrame(asteroids, Ui.TrackLength) {Time = Ui.TrackLength + FinalFlyOutTime});
         keyFrames[keyFrames.Count-1].BasePoint = keyFrames[keyFrames.Count-2].BasePoint + (keyFrames[keyFrames.Count-2].BasePoint - keyFrames[keyFrames.Count-3].BasePoint) * 
             FinalFlyOutTime / (keyFrames[keyFrames.Count-2].Time - keyFrames[keyFrames.Count-3].Time);
@@ -958,7 +961,7 @@ public class Track : MonoBehaviour
                     return -1f;
                 var minWidth = LanesCount*2f;
                 var circ = 2f;
-                for (var j = index; j < trackWidth.Count;)
+                for (int j = index, rows = 0; j < trackWidth.Count && rows < p.Length; rows++)
                 {
                     if (minWidth > trackWidth[j])
                         minWidth = trackWidth[j];
@@ -1136,7 +1139,7 @@ public class Track : MonoBehaviour
                 case ItemPassAction.Dodge: Dodge(); break;
                 case ItemPassAction.RegularDamage: 
                     Handheld.Vibrate();
-                    EffectsSource.PlayOneShot(DamageClips[(int)(DamageClips.Length * UnityEngine.Random.value)]);
+                    EffectsSource.PlayOneShot(DamageClips[UnityEngine.Random.Range(0, DamageClips.Length)]);
                     Damage(0); 
                     BreakStreak(); 
                     BreakDodgeStreak();

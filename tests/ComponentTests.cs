@@ -411,6 +411,11 @@ public class ComponentTests
             drawer.ShiftsEnabled = drawer.BeatsEnabled = false;
             EngineHost.Frame(Dt);
             Assert.Equal(drawer.PinColor, (Color)color.GetValue(drawer));
+            // The coherence graph draws the processor's coherence.
+            drawer.Characteristic = CharacteristicDrawer.CharacteristicType.Coherence;
+            var drawn = typeof(CharacteristicDrawer).GetMethod("GetCharacteristic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.Same(h.Core.SoundProcessor.Coherence, drawn.Invoke(drawer, null));
+            Assert.InRange(h.Core.SoundProcessor.Coherence.Length, 3.5f, 4.1f);
         }
     }
 }

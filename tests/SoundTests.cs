@@ -155,6 +155,17 @@ public class SoundTests
             var data = h.Options.DataPath;
             Assert.Single(Directory.GetFiles(data, "*_bass.wav"));   // the MP3 decoded by BASS
             Assert.Single(Directory.GetFiles(data, "*_export.wav")); // the library item exported
+
+            // Asked for 8 bits, BASS decodes to unsigned samples around 128.
+            var eight = Path.Combine(h.Dir, "eight.wav");
+            var decoder = new BassAudioDecoder(wav, eight, 4096, 8);
+            while (!decoder.IsFinished)
+                decoder.Update();
+            var source = System.IO.File.ReadAllBytes(wav);
+            var decoded = System.IO.File.ReadAllBytes(eight);
+            Assert.Equal(44 + (source.Length - 44) / 2, decoded.Length);
+            for (int i = 0; i < 22050; i += 7)
+                Assert.InRange(BitConverter.ToInt16(source, 44 + 2 * i) / 32768f * 127 - (decoded[44 + i] - 128), -1f, 1f);
         }
     }
 
@@ -233,6 +244,18 @@ public class SoundTests
             Assert.True(Near(intensity, Enumerable.Range(0, 700).Select(t => sp.GlobalIntensity.GetValue(t, 0)).ToList(), 0.03f)); // smoothed
             Assert.Equal(bpm, h.Game.SoundProcessor.Bpm);
         }
+
+        // A characteristic under a second long is written and read back whole.
+        var ramp = new SpectralCharacteristic(0.1f);
+        for (int i = 0; i < 5; i++)
+            ramp.Add(i / 4f);
+        var stream = new MemoryStream();
+        ramp.Write(new BinaryWriter(stream), 25, false, false);
+        stream.Position = 0;
+        var read = new SpectralCharacteristic(0.1f);
+        read.Read(new BinaryReader(stream), 1);
+        Assert.Equal(5, read.Count);
+        Assert.True(read.GetValue(0f, 0) < 0.3f && read.GetValue(0.4f, 0) > 0.7f); // smoothed at its ends
     }
 
     [Fact]

@@ -65,12 +65,14 @@ public class TrackTests
             // A token one lane off the ship is reached only by the reaction boost; a rock on the ship's lane hits.
             OnlyPattern(h, "  2  ", "   X ");
             g.Difficulty = Ui.Difficulty.Hardcore;
+            h.Core.Track._lanesRenderer.HardcoreParams.ShipJumpHeight = 0.7f;
             g.StartTrack();
             Assert.Equal(17, g.Energy);
             Assert.Equal(Ui.Difficulty.Hardcore, g.Track.Difficulty);
             Assert.Equal(170f, g.Track.MaxHealth);
             Assert.Equal("Ship3", h.Core.Track.GetComponentsInChildren<Ship>().Single().name);
             Assert.Equal(0.08f, h.Core.Track._lanesRenderer.TimeStep);
+            Assert.Equal(0.7f, h.Core.Track._lanesRenderer.ShipJumpHeight);
             Assert.True(h.WaitFor(() => g.Track.Crashes == 1, 8));
             Assert.Equal(1, g.Track.Pickups);
             var health = g.Track.Health;
@@ -319,6 +321,32 @@ public class TrackTests
         var fast = new Vector3(0f, 0f, 5f);
         KeyFrame.GetPositionFast(6f, 1f, 12, Mathf.PI, Vector3.forward, Vector3.up, -Vector3.right, 1f, ref fast);
         Assert.True(Vector3.Distance(point, fast) < 1e-3f);
+
+        // Round a corner the middle frame's curve leaves along the line it arrives on, from either overload.
+        var corner = new[] { Vector3.zero, new Vector3(0f, 0f, 10f), new Vector3(10f, 0f, 10f) }
+            .Select((p, i) => new KeyFrame { Time = i, BasePoint = p }).ToList();
+        foreach (var warmup in new Action[] { () => KeyFrame.Warmup(corner), () => KeyFrame.Warmup(corner.ToArray()) })
+        {
+            corner[1].BasePoint_a1 = corner[1].BasePoint_b1 = Vector3.zero;
+            warmup();
+            var leaving = (corner[1].BasePoint_a1 - corner[1].BasePoint).normalized;
+            var arriving = (corner[1].BasePoint - corner[1].BasePoint_b1).normalized;
+            Assert.True(Vector3.Distance(leaving, arriving) < 1e-4f, leaving + " != " + arriving);
+        }
+
+        // A space path's turn is the angle between its entrance and exit directions, wherever the path lies.
+        using (new Harness(null, 0))
+        {
+            var path = new GameObject("Path").AddComponent<SpacePath>();
+            for (var i = 0; i < 2; i++)
+            {
+                var anchor = new GameObject(i.ToString()).AddComponent<KeyFrameAnchor>().transform;
+                anchor.parent = path.transform;
+                anchor.position = new Vector3(50f, 0f, 20f * i);
+                anchor.localEulerAngles = new Vector3(0f, 90f * i, 0f);
+            }
+            Assert.Equal(90f, path.TurnAngle, 0.01f);
+        }
     }
 
     [Fact]
@@ -349,6 +377,9 @@ public class TrackTests
         var warp = steady.CreateTimeWarp(new[] { -3f, 1f, 4f, 9f });
         foreach (var time in new[] { 0.25f, 1f, 2.5f, 6f })
             Assert.Equal(time, warp.GetLerpedValue(time), 2);
+        // In its last sample and past its end it holds the last value.
+        Assert.Equal(warp.GetLerpedValue(warp.Length - 0.01f), warp.GetLerpedValue(warp.Length + 1f));
+        Assert.Equal(9f, warp.GetLerpedValue(warp.Length + 1f), 0.15f);
     }
 
     [Fact]
@@ -398,8 +429,10 @@ public class TrackTests
     [Fact]
     public void PatternWeightsFollowDifficultyRepeatsAndResonanceAndKeepTheWinding()
     {
-        using (var h = Ready())
+        // A 16-second song: the track is 13 or 15 wide from 1.4 s to 11.6 s, narrower at its ends.
+        using (var h = new Harness(o => o.MinSongLength = 5, 16))
         {
+            h.GenerateEmbeddedTrack();
             var patterns = h.Core.SpaceGenerator.GetComponentsInChildren<Pattern>();
             var gate = patterns.Single(p => p.name == "Gate"); // Hardcore and Insane only
             gate.ConsistencyWeightBoost = 0.5f;
@@ -427,6 +460,14 @@ public class TrackTests
             h.Game.StartTrack();
             var lanes = ((IList)Private(h.Core.Track, "_originalPlaceholders")).Cast<ItemPlaceholder>().Select(p => p.Lane).ToArray();
             Assert.Contains(string.Join(",", lanes), new[] { "-1,0,1,-1,0,1", "1,0,-1,1,0,-1" });
+
+            // A pattern 13 wide is placed where the track under its own rows is as wide, whatever comes later.
+            OnlyPattern(h, "2           2");
+            h.Core.TerminateTrack();
+            h.Game.Restart();
+            var times = ((IList)Private(h.Core.Track, "_originalPlaceholders")).Cast<ItemPlaceholder>().Select(p => p.Time).ToList();
+            Assert.NotEmpty(times);
+            Assert.All(times, t => Assert.InRange(t, 1.3f, 11.7f));
         }
     }
 
