@@ -106,22 +106,22 @@ public class BassAudioDecoder : IDisposable
 			}
 			else if (_bitsPerSample == 16)
 			{
-				var calc = (int)(_buffer[bufferIdx] * 32767.0f);
+				var calc = (int)(_buffer[bufferIdx] * Int16.MaxValue);
 				var val = (Int16)Mathf.Clamp(calc, -Int16.MaxValue, Int16.MaxValue);
 				_writer.Write(val);
 			}
 			else if (_bitsPerSample == 32)
 			{
-				long calc64 = (long)(_buffer[bufferIdx] * 2147483647.0f);
+				long calc64 = (long)(_buffer[bufferIdx] * int.MaxValue);
 
-				if (calc64 < -2147483647)
+				if (calc64 < -int.MaxValue)
 				{
-					calc64 = -2147483647;
+					calc64 = -int.MaxValue;
 				}
 
-				if (calc64 > 2147483647)
+				if (calc64 > int.MaxValue)
 				{
-					calc64 = 2147483647;
+					calc64 = int.MaxValue;
 				}
 
 				var calc = (int)calc64;
@@ -265,5 +265,5 @@ public class BassAudioDecoder : IDisposable
 	/// <summary>
 	/// Amount of the file decoded until now. Ranges from 0.0 to 1.0.
 	/// </summary>
-	public float Progress { get { return IsFinished ? 1.0f : (float)_samplesRead / (float)_totalSamples; } }
+	public float Progress { get { return IsFinished ? 1.0f : (float)_samplesRead / _totalSamples; } }
 }

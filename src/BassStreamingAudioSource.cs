@@ -17,7 +17,7 @@ public class BassStreamingAudioSource : MonoBehaviour
     private int _sourceSampleRate;
     private int _outputSampleRate;
     private int _baseBufferSize;
-    private int _samplesFeededToUnity;
+    private int _samplesFedToUnity;
     private long _totalSamples;
     private int _samplesRead;
 
@@ -31,7 +31,7 @@ public class BassStreamingAudioSource : MonoBehaviour
         {
             _samples.Clear();
         }
-        _samplesFeededToUnity = 0;
+        _samplesFedToUnity = 0;
         _totalSamples = 0;
         length = 0;
 
@@ -91,7 +91,7 @@ public class BassStreamingAudioSource : MonoBehaviour
             _sourceChannelsCount = info.channels;
             _sourceSampleRate = info.sampleRate;
             UpdatePitch();
-            _samplesFeededToUnity = 0;
+            _samplesFedToUnity = 0;
             _samplesRead = 0;
 
             
@@ -142,14 +142,14 @@ public class BassStreamingAudioSource : MonoBehaviour
             }
         }
 
-        _samplesFeededToUnity += data.Length / channels;
+        _samplesFedToUnity += data.Length / channels;
     }
 
     public float length { get; private set; }
 
     public float time
     {
-        get { return (float) _samplesFeededToUnity/(float) _outputSampleRate; }
+        get { return (float) _samplesFedToUnity/_outputSampleRate; }
     }
 
     private void PlayUrl(string url)
@@ -171,8 +171,8 @@ public class BassStreamingAudioSource : MonoBehaviour
 
     private void Start()
     {
-        int minBufferSize;
-        AudioSettings.GetDSPBufferSize(out _baseBufferSize, out minBufferSize);
+        int bufferCount;
+        AudioSettings.GetDSPBufferSize(out _baseBufferSize, out bufferCount);
         _outputSampleRate = AudioSettings.outputSampleRate;
 
         if (audio.playOnAwake)

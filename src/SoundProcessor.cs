@@ -517,7 +517,7 @@ public class SoundProcessor : MonoBehaviour {
         }
         power /= bands.Length - 2;
         density /= bands.Length - 2;
-        coherence = Mathf.Clamp01(1 - cumulativeError / (((float)(bands.Length - 2)) / 2.0f));
+        coherence = Mathf.Clamp01(1 - cumulativeError / ((bands.Length - 2) / 2.0f));
         isolation = Mathf.Clamp01(Mathf.Clamp01((GetIsolatedBands(bands, null) - IsolationDeadZone) / FullIsolation));
     }
 
@@ -543,20 +543,20 @@ public class SoundProcessor : MonoBehaviour {
         Debug.Log("[_SP_] Detecting beats");
         extraGain = new SpectralCharacteristic(Step);
         for (float time = 0; time < Ui.TrackLength; time += Step) {
-            float aheadJamp = Mathf.Max(0.0f, gain.GetValue(time, 2) - gain.GetMacroValue(time));
-            float aheadJampLocal = Mathf.Max(0.0f, gain.GetValue(time, 0) - gain.GetValue(time, 2));
-            float aheadJampTotal = aheadJamp + aheadJampLocal;
-            aheadJampTotal *= gain.GetValue(time, 2);
-            extraGain.Add(aheadJampTotal);
+            float aheadJump = Mathf.Max(0.0f, gain.GetValue(time, 2) - gain.GetMacroValue(time));
+            float aheadJumpLocal = Mathf.Max(0.0f, gain.GetValue(time, 0) - gain.GetValue(time, 2));
+            float aheadJumpTotal = aheadJump + aheadJumpLocal;
+            aheadJumpTotal *= gain.GetValue(time, 2);
+            extraGain.Add(aheadJumpTotal);
         }
         extraGain.Normalize();
         extraGain.CalculateMacroValues(MacroFrameSize);
         beat.Clear();
         for (float time = 0; time < Ui.TrackLength; time += Step) {
-            float aheadJamp = Mathf.Max(0.0f, extraGain.GetValue(time, 2) - extraGain.GetMacroValue(time));
-            float aheadJampLocal = Mathf.Max(0.0f, extraGain.GetValue(time, 0) - extraGain.GetValue(time, 2));
-            float aheadJampTotal = aheadJamp + aheadJampLocal;
-            beat.Add(aheadJampTotal);
+            float aheadJump = Mathf.Max(0.0f, extraGain.GetValue(time, 2) - extraGain.GetMacroValue(time));
+            float aheadJumpLocal = Mathf.Max(0.0f, extraGain.GetValue(time, 0) - extraGain.GetValue(time, 2));
+            float aheadJumpTotal = aheadJump + aheadJumpLocal;
+            beat.Add(aheadJumpTotal);
         }
         beat.Normalize();
         beat.CalculateMacroValues(MacroFrameSize);
@@ -564,8 +564,8 @@ public class SoundProcessor : MonoBehaviour {
         beats.Clear();
         beatPowers.Clear();
         var inPeak = false;
-        var peakBegin = 0.0f;
-        var peakEnd = 0.0f;
+        var peakPower = 0.0f;
+        var peakStart = 0.0f;
         var peakHeight = 0.0f;
         var maxPeak = 0.0f;
         var keyPoints = new List<float>();
@@ -583,20 +583,20 @@ public class SoundProcessor : MonoBehaviour {
                 if (characteristic < 1.0E-4f) {
                     if (peakHeight > BeatPowerThreshold) {
                         if (maxPeak < peakHeight) { maxPeak = peakHeight; }
-                        peaks.Add(new KeyValuePair<float, int>(peakBegin, keyPoints.Count));
-                        keyPoints.Add((time + peakEnd) / 2.0f);
+                        peaks.Add(new KeyValuePair<float, int>(peakPower, keyPoints.Count));
+                        keyPoints.Add((time + peakStart) / 2.0f);
                         peakFlags.Add(false);
                     }
                     inPeak = false;
                     continue;
                 }
-                peakBegin += characteristic;
+                peakPower += characteristic;
                 continue;
             }
             if (characteristic <= 1.0E-4f) { continue; }
-            peakEnd = time;
+            peakStart = time;
             inPeak = true;
-            peakBegin = characteristic;
+            peakPower = characteristic;
             peakHeight = signalValue;
         }
         if (maxPeak > 1.0E-3f) {
@@ -848,7 +848,7 @@ public class SoundProcessor : MonoBehaviour {
                         Ui.TrackLength = Ui.CurrentPosition;
                     }
                     playFinish = DateTime.Now;
-                    readTime = ((float)readSamples) * sources[0].pitch / sampleRate;
+                    readTime = readSamples * sources[0].pitch / sampleRate;
                     lastCalculationSummary = string.Format("{0} >= {1}, readTime: {2}s = {3} * {4} / {5}, realTime: {6}s, {7}, clipLoadTime: {8}s, clipPlayTime: {9}s, Streamed: {10}", Ui.CurrentPosition, Ui.TrackLength, readTime, readSamples, sources[0].pitch, sampleRate, Time.time - readingStartTime, clipUrl, (playStart - processingStart).TotalSeconds, (playFinish - playStart).TotalSeconds, StreamSounds);
                     Debug.Log("[_SP_] Finalizing characteristics. " + lastCalculationSummary);
                     readingStartTime = -1;

@@ -572,7 +572,7 @@ public class SpectralCharacteristic
         bool down = false;
         float start = 0.0f;
         float dSum = 0.0f;
-        float hesht = 0.0f;
+        float height = 0.0f;
 
         for (int i = 0; i < _values.Count; i++)
         {
@@ -592,7 +592,7 @@ public class SpectralCharacteristic
                 downShifts.Add((start + i * _sampleLength) * 0.5f);
                 down = false;
 
-                hesht = 0.0f;
+                height = 0.0f;
             }
 
             if (v > 0)
@@ -603,9 +603,9 @@ public class SpectralCharacteristic
                     start = i * _sampleLength;
                 }
 
-                if (hesht < vAbs)
+                if (height < vAbs)
                 {
-                    hesht = vAbs;
+                    height = vAbs;
                 }
 
                 dSum += vAbs;
@@ -619,9 +619,9 @@ public class SpectralCharacteristic
                     start = i * _sampleLength;
                 }
 
-                if (hesht < vAbs)
+                if (height < vAbs)
                 {
-                    hesht = vAbs;
+                    height = vAbs;
                 }
 
                 dSum += vAbs;
