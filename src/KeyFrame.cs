@@ -587,16 +587,16 @@ public class KeyFrame
                     localZ *= (lane * laneDir - tt) / d;
                     roll *= (lane * laneDir - tt) / d;
                 }
-                angle += 3.1415926f * d * (float)roll / lanesCount;
+                angle += Mathf.PI * d * roll / lanesCount;
 
                 localA -= Mathf.Cos(angle) * localX * d;
                 localB += Mathf.Sin(angle) * localZ * d;
 
-                angle += 3.1415926f * d * (float)roll / lanesCount;
+                angle += Mathf.PI * d * roll / lanesCount;
             }
 
             // Adds the extra roll, given in degrees, to the lane's own turn in radians.
-            float shiftAngle = extraRoll * 3.1415926f / 180.0f + laneDir * angle;
+            float shiftAngle = extraRoll * Mathf.Deg2Rad + laneDir * angle;
 
             cx = localA * sright.x + localB * realUp.x;
             cy = localA * sright.y + localB * realUp.y;

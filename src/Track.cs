@@ -190,10 +190,10 @@ public class Track : MonoBehaviour
 
     private void InitMusicSourceFrom(SoundProcessor sound)
     {
-        var source = MusicSource.GetComponent<BassStreamingAudioSource>();
-        var target = sound.GetComponent<BassStreamingAudioSource>();
-        if (source != null && target != null && !string.IsNullOrEmpty(target.Url))
-            source.Url = target.Url;
+        var musicStream = MusicSource.GetComponent<BassStreamingAudioSource>();
+        var soundStream = sound.GetComponent<BassStreamingAudioSource>();
+        if (musicStream != null && soundStream != null && !string.IsNullOrEmpty(soundStream.Url))
+            musicStream.Url = soundStream.Url;
         MusicSource.clip = sound.Clip;
     }
 
@@ -441,9 +441,9 @@ public class Track : MonoBehaviour
         _density = KeyFrame.GetDensity(_keyFrames, 0, _time, ref frame);
         var colorRange = KeyFrame.GetColorRange(_keyFrames, 0, _time, ref frame);
         _trackColor = Core.HeatColor(_density * (colorRange.Value - colorRange.Key) + colorRange.Key);
-        _trackColor.r = Mathf.Max(BeatHighlightLength, _trackColor.r);
-        _trackColor.g = Mathf.Max(BeatHighlightLength, _trackColor.g);
-        _trackColor.b = Mathf.Max(BeatHighlightLength, _trackColor.b);
+        _trackColor.r = Mathf.Max(0.01f, _trackColor.r);
+        _trackColor.g = Mathf.Max(0.01f, _trackColor.g);
+        _trackColor.b = Mathf.Max(0.01f, _trackColor.b);
 
         FireFlies.SetColor(Color.Lerp(_trackColor, Color.white, .4f + _beatBoost*.4f), _beatBoost);
     }
@@ -735,7 +735,7 @@ public class Track : MonoBehaviour
                 {
                     var alpha = (width - (halfWidth - 1) * 2 + 1f)/2f;
                     // ignore tiny lanes at the tube caps
-                    if (alpha < BeatHighlightLength)
+                    if (alpha < 0.01f)
                         continue;
                     _lanesAlphas[_laneSpriteIndex] = alpha;
                 }
@@ -867,7 +867,7 @@ public class Track : MonoBehaviour
 
         _camera.transform.position = cameraPosition;
         _camera.transform.LookAt(cameraLookAt, cameraUp);
-        _camera.transform.RotateAroundLocal(Vector3.Cross(cameraLookAt - cameraPosition, cameraUp).normalized, CameraPitch * Mathf.PI / 180);
+        _camera.transform.RotateAroundLocal(Vector3.Cross(cameraLookAt - cameraPosition, cameraUp).normalized, CameraPitch * Mathf.Deg2Rad);
     }
 
     private void CalculateShipBasePosition()
@@ -915,10 +915,10 @@ public class Track : MonoBehaviour
         PositionShip(shipPosition, shipLookAt, shipUp);
 
         var estimatedUp = normal;
-        var cameraPosition = pointLane + normal.normalized*jumpCamera + normal*CameraOffset.y;
+        var cameraLookAt = pointLane + normal.normalized*jumpCamera + normal*CameraOffset.y;
         var estimatedDirection = (pointLane2 - pointLane).normalized;
-        var cameraLookAt = pointLane + normal.normalized*jumpCamera + normal * CameraOffset.y + estimatedDirection*CameraOffset.z;
-        PositionCamera(cameraLookAt, cameraPosition, estimatedUp);
+        var cameraPosition = pointLane + normal.normalized*jumpCamera + normal * CameraOffset.y + estimatedDirection*CameraOffset.z;
+        PositionCamera(cameraPosition, cameraLookAt, estimatedUp);
     }
 
     private void GenerateItems(SoundProcessor sound, IList<Pattern> patterns, float minItemsDistance)
@@ -1074,16 +1074,16 @@ public class Track : MonoBehaviour
     private void UpdateItems()
     {
         var count = 0;
-        var updatesCount = 0;
+        var removedCount = 0;
         foreach (var ph in _placeholders)
         {
             if (ph.Time > _time + ItemMaxTime)
                 break;
             count++;
             if (ph.Update(_lanesRenderer.LaneWidthGrowth(ph.Time - _time), _time, _lane, _ship.transform.position, ItemMinTime))
-                updatesCount = count;
+                removedCount = count;
         }
-        _placeholders.RemoveRange(0, updatesCount);
+        _placeholders.RemoveRange(0, removedCount);
         
         if (FireFlies.AttractorTime < 0f)
         {
