@@ -282,19 +282,19 @@ public class Core
                 int touchId = 0;
                 int screenX = 0;
                 int screenY = 0;
-                int xx = 0;
-                int xy = 0;
+                int touchX = 0;
+                int touchY = 0;
                 for (int i = 0; i < touchesCount; i++)
                 {
-                    if (Windows8Utils.GetTouchData(i, ref touchId, ref screenX, ref screenY, ref xx, ref xy))
+                    if (Windows8Utils.GetTouchData(i, ref touchId, ref screenX, ref screenY, ref touchX, ref touchY))
                     {
                         debugInfo += string.Format(
                             "    Touch[{0}] id: {1},\n" +
                             "               sx: {2} / {3}, sy: {4} / {5}\n" +
                             "               x: {6} / {7}, y: {8} / {9}\n"
-                            , i, touchId, screenX, Screen.width, screenY, Screen.height, xx, Screen.width, xy, Screen.height);
+                            , i, touchId, screenX, Screen.width, screenY, Screen.height, touchX, Screen.width, touchY, Screen.height);
 
-                        rawControl += ((float)xx / (float)Screen.width - 0.5f) * 20f;
+                        rawControl += ((float)touchX / Screen.width - 0.5f) * 20f;
                     }
                 }
 
@@ -321,7 +321,7 @@ public class Core
                 debugInfo += "  OverrideTouchByMouse = " + _overrideTouchByMouse + "\n";
                 if (_overrideTouchByMouse)
                 {
-                    rawControl = ((float)mx / (float)Screen.width - 0.5f) * 30f;
+                    rawControl = ((float)mx / Screen.width - 0.5f) * 30f;
                 }
                 _lastMouseX = mx;
                 _lastMouseY = my;

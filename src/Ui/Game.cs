@@ -411,8 +411,7 @@ namespace Ui
             {
                 return;
             }
-            var storage = _core.EnergyStorage;
-            if (_core.Playlist.Tracks.All(t => t.FullPath != fullPath) && !storage.AddSong())
+            if (_core.Playlist.Tracks.All(t => t.FullPath != fullPath) && !_core.EnergyStorage.AddSong())
             {
                 NoEnergy("Not enough energy to add a song.");
                 return;

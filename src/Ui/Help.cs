@@ -21,28 +21,20 @@ namespace Ui {
       }
     }
     public void PickRandomHint() {
-      if (
-      Hints
-      .Count == 0) { 
-        RandomHint
-        = null;
+      if (Hints.Count == 0) {
+        RandomHint = null;
         return;
       }
-      System.Random
-      rnd
-      = new System.Random();
-      RandomHint
-      =Hints.GetItem (rnd.Next(Hints.Count));
+      System.Random rnd = new System.Random();
+      RandomHint = Hints.GetItem (rnd.Next(Hints.Count));
     }
 
     public void SelectNextHint() {
-      Hints
-      .SelectItem(Hints.SelectedIndex + 1);
+      Hints.SelectItem(Hints.SelectedIndex + 1);
     }
 
     public void SelectPrevHint() {
-      Hints
-      .SelectItem(Hints.SelectedIndex - 1);
+      Hints.SelectItem(Hints.SelectedIndex - 1);
     }
   }
 }
