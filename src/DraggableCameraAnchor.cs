@@ -37,9 +37,9 @@ public class DraggableCameraAnchor : MonoBehaviour
 			rect.height != mPrevRect.height || 
 			Vector3.Distance(transform.position, mPrevPosition) > 0.1f)
 		{
-			Vector3 temp = mDraggable.transform.localPosition;
-			temp.y = 0f;
-			mDraggable.transform.localPosition = temp;
+			Vector3 position = mDraggable.transform.localPosition;
+			position.y = 0f;
+			mDraggable.transform.localPosition = position;
 		}
 
 		mPrevRect = rect;

@@ -14,7 +14,7 @@ public class FireFlies : MonoBehaviour
 	public float MaxCatchUpVelocity = 100f;
 	public Vector3 AttractorPosition;
 	public float AttractorTime;
-	private FireFly[] _fireFiles;
+	private FireFly[] _fireFlies;
 	private Vector3[] _positions;
 	private Material _material;
 	private float _sizeBoost;
@@ -34,15 +34,15 @@ public class FireFlies : MonoBehaviour
 	// Use this for initialization
 	void Start()
 	{
-		_fireFiles = new FireFly[ParticlesRenderer.MaxSprites];
+		_fireFlies = new FireFly[ParticlesRenderer.MaxSprites];
 		_positions = new Vector3[ParticlesRenderer.MaxSprites];
 	}
 	
 	public void Clear()
 	{
-		for (var i = 0; i < _fireFiles.Length; i++)
+		for (var i = 0; i < _fireFlies.Length; i++)
 		{
-			_fireFiles[i].Enabled = false;
+			_fireFlies[i].Enabled = false;
 		}
 		AttractorPosition = Vector3.zero;
 		AttractorTime = -0.001f;
@@ -57,33 +57,33 @@ public class FireFlies : MonoBehaviour
 			return;
 		}
 		var c = 0;
-		for (var i = 0; i < _fireFiles.Length; i++)
+		for (var i = 0; i < _fireFlies.Length; i++)
 		{
-			if (!_fireFiles[i].Enabled)
+			if (!_fireFlies[i].Enabled)
 			{
-				_fireFiles[i].Position = AttractorPosition + Random.insideUnitSphere * SpawnRange;
-				_fireFiles[i].Velocity = Vector3.zero;
-				_fireFiles[i].Enabled = true;
+				_fireFlies[i].Position = AttractorPosition + Random.insideUnitSphere * SpawnRange;
+				_fireFlies[i].Velocity = Vector3.zero;
+				_fireFlies[i].Enabled = true;
 			}
 			
-			var v = AttractorPosition + Random.insideUnitSphere*2f - _fireFiles[i].Position;
+			var v = AttractorPosition + Random.insideUnitSphere*2f - _fireFlies[i].Position;
 			if (v.magnitude > CatchUpDistance)
 			{
-				_fireFiles[i].Position += v.normalized * Mathf.Min(v.magnitude/2f, MaxCatchUpVelocity*dt*(10+i)/10f);
+				_fireFlies[i].Position += v.normalized * Mathf.Min(v.magnitude/2f, MaxCatchUpVelocity*dt*(10+i)/10f);
 			}
 			
-			v = AttractorPosition - _fireFiles[i].Position;
+			v = AttractorPosition - _fireFlies[i].Position;
 			if (v.magnitude > 0.001f)
 			{
 				var f = v.normalized * AttractionForce;
-				_fireFiles[i].Velocity += f * dt;
-				if (_fireFiles[i].Velocity.magnitude > MaxVelocity)
+				_fireFlies[i].Velocity += f * dt;
+				if (_fireFlies[i].Velocity.magnitude > MaxVelocity)
 				{
-					_fireFiles[i].Velocity = _fireFiles[i].Velocity.normalized * MaxVelocity;
+					_fireFlies[i].Velocity = _fireFlies[i].Velocity.normalized * MaxVelocity;
 				}
 			}
-			_fireFiles[i].Position += _fireFiles[i].Velocity * dt;
-			_positions[c] = _fireFiles[i].Position;
+			_fireFlies[i].Position += _fireFlies[i].Velocity * dt;
+			_positions[c] = _fireFlies[i].Position;
 			c++;
 		}
 		

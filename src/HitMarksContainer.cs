@@ -41,12 +41,12 @@ public class HitMarksContainer : MonoBehaviour
 
 	public void Hit(float time, int score, Vector3 worldPosition, Camera camera)
 	{
-		Vector3 temp = camera.WorldToScreenPoint(worldPosition);
+		Vector3 screenPoint = camera.WorldToScreenPoint(worldPosition);
 
 		// Converts the point to offsets from the screen centre, with y flipped and shifted by 150.
 		// A point at the centre of a 1080-pixel-high camera gives (0, -150).
-		var x = temp.x - camera.pixelWidth/2.0f; 
-		var y = camera.pixelHeight/2.0f - temp.y - 150;
+		var x = screenPoint.x - camera.pixelWidth/2.0f; 
+		var y = camera.pixelHeight/2.0f - screenPoint.y - 150;
 
 		Hit(time, string.Format("{0}", score), Color.white, x, y);
 	}

@@ -37,10 +37,10 @@ public class MainMenuButtonsStripScale : MonoBehaviour
 			return;
 		}
 
-		float veryHardPlayRedeemBtnScale = _uiRoot.ScaleAdjust;
+		float scaleAdjust = _uiRoot.ScaleAdjust;
 
-		float contentWidth = ContentWidth/veryHardPlayRedeemBtnScale;
-		float contentHeight = ContentHeight/veryHardPlayRedeemBtnScale;
+		float contentWidth = ContentWidth/scaleAdjust;
+		float contentHeight = ContentHeight/scaleAdjust;
 
 		float scaleX = 1;
 		if (ContentWidth > 0 && contentWidth > Screen.width) 

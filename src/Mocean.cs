@@ -48,7 +48,7 @@ public class Mocean : MonoBehaviour, IAdsEngine
         set
         {
             _enabled = value;
-            UpdateBannerAddVisibility();
+            UpdateBannerAdVisibility();
         }
     }
 
@@ -58,11 +58,11 @@ public class Mocean : MonoBehaviour, IAdsEngine
         set
         {
             _visible = value;
-            UpdateBannerAddVisibility();
+            UpdateBannerAdVisibility();
         }
     }
 
-    private void UpdateBannerAddVisibility()
+    private void UpdateBannerAdVisibility()
     {
         var visible = _visible && _enabled;
 

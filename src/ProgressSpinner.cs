@@ -11,14 +11,14 @@ public class ProgressSpinner : MonoBehaviour
 	
 	private void LateUpdate()
 	{
-		Vector3 temp = transform.localEulerAngles;
+		Vector3 angles = transform.localEulerAngles;
 		
-		temp.z = -Time.time * Speed;
+		angles.z = -Time.time * Speed;
 		if(Snap > 1)
 		{
-			temp.z = Snap * (int)(temp.z / Snap);
+			angles.z = Snap * (int)(angles.z / Snap);
 		}
 		
-		transform.localEulerAngles = temp;
+		transform.localEulerAngles = angles;
 	}
 }

@@ -17,9 +17,9 @@ public class Rotation
 
     public bool Rotate(float time, Transform target)
     {
-        var duration = time - _startTime;
-        if (duration > _duration) return true;
-        var angle = Mathf.Sqrt(Mathf.Sqrt(duration / _duration)) * _targetAngle;
+        var elapsed = time - _startTime;
+        if (elapsed > _duration) return true;
+        var angle = Mathf.Sqrt(Mathf.Sqrt(elapsed / _duration)) * _targetAngle;
         target.RotateAroundLocal(_axis, angle);
         return false;
     }

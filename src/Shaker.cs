@@ -12,12 +12,12 @@ public class Shaker : Distortion
 
     public override bool Offset(float time, ref Vector3 target)
     {
-        var duration = time - _startTime;
-        if (duration > _duration) return true;
-        var x = (1 - Mathf.Sqrt(duration / _duration));
-        target.x += _magnitude * x * Mathf.Sin(duration * _frequency * 103);
-        target.y += _magnitude * x * Mathf.Sin(duration * _frequency * 107);
-        target.z += _magnitude * x * Mathf.Sin(duration * _frequency * 109);
+        var elapsed = time - _startTime;
+        if (elapsed > _duration) return true;
+        var x = (1 - Mathf.Sqrt(elapsed / _duration));
+        target.x += _magnitude * x * Mathf.Sin(elapsed * _frequency * 103);
+        target.y += _magnitude * x * Mathf.Sin(elapsed * _frequency * 107);
+        target.z += _magnitude * x * Mathf.Sin(elapsed * _frequency * 109);
         return false;
     }
 }

@@ -76,14 +76,13 @@ public class Ship : MonoBehaviour
 
 	private void UpdateEngineSystems()
 	{
-		var boostedColor = _color;
 		for (int i = 0; i < _engineTrails.Length; i++)
 		{
 			float mc = Mathf.Clamp01(_minColors[i] * (1f + _boost * ColorBoost));
 			_engineTrails[i].startColor = new Color
-				(mc + (1f - mc) * boostedColor.r,
-				 mc + (1f - mc) * boostedColor.g,
-				 mc + (1f - mc) * boostedColor.b);
+				(mc + (1f - mc) * _color.r,
+				 mc + (1f - mc) * _color.g,
+				 mc + (1f - mc) * _color.b);
 			_engineTrails[i].startSize = _startSizes[i] * (1f + _boost * SizeBoost);
 			_engineTrails[i].startSpeed = _startSpeeds[i] * (1f + _boost * SpeedBoost);
 			_engineTrails[i].startLifetime = _startLifetimes[i] * (1f + _boost * LifetimeBoost);

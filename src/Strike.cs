@@ -14,9 +14,9 @@ public class Strike : Distortion
     }
     public override bool Offset(float time, ref Vector3 target)
     {
-        var duration = time - _startTime;
-        if (duration > _duration) return true;
-        var x = duration / _duration;
+        var elapsed = time - _startTime;
+        if (elapsed > _duration) return true;
+        var x = elapsed / _duration;
         if (x < _strikeTime) x = x / _strikeTime;
         else
         {

@@ -131,8 +131,7 @@ public class WinAnimation : NguiNumericBinding
             // Square-root easing rises fast and then slows: a target of 80 with a 1 s duration
             // shows 40 after 0.25 s and 80 from 1 s on.
             float animT = (Time.realtimeSinceStartup - _resultFadeInStart) / resultFadeInDuration;
-            float t = Mathf.Lerp(0f, _targetValue, Mathf.Clamp01(Mathf.Sqrt(animT)));
-            SetResult(t);
+            SetResult(Mathf.Lerp(0f, _targetValue, Mathf.Clamp01(Mathf.Sqrt(animT))));
         }
     }
 }
